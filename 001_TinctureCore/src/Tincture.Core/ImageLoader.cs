@@ -12,6 +12,7 @@ public static class ImageLoader
         if (!Png.IsPng(path)) return (Decoder ?? throw ImageLoaderException.Unreadable(path)).Decode(path, maxPixelSize);
         var png = Png.Read(path);
         var pixels = Downscaled(png.Pixels, maxPixelSize);
+        if (png is { HasIccProfile: true, IsSrgbTagged: false, IccProfile: { } icc } && IccProfile.Parse(icc) is { } profile) pixels = profile.ToSrgb(pixels);
         return new LoadedImage(path, Path.GetFileNameWithoutExtension(path), pixels, png.Pixels.Width, png.Pixels.Height);
     }
 
