@@ -35,7 +35,7 @@ public sealed class CompareView : FrameworkElement
         _image = new Rect((ActualWidth - size.Width) / 2, (ActualHeight - size.Height) / 2, size.Width, size.Height);
         dc.PushClip(new RectangleGeometry(_image, 8, 8));
         dc.DrawImage(Comparison == CompareStyle.Original && Original is not null ? Original : Graded, _image);
-        if (Comparison == CompareStyle.SplitSlider && Original is not null)
+        if (Comparison == CompareStyle.Split && Original is not null)
         {
             dc.PushClip(new RectangleGeometry(new Rect(_image.X, _image.Y, _image.Width * Split, _image.Height)));
             dc.DrawImage(Original, _image);
@@ -43,7 +43,7 @@ public sealed class CompareView : FrameworkElement
         }
         dc.Pop();
 
-        if (Comparison == CompareStyle.SplitSlider)
+        if (Comparison == CompareStyle.Split)
         {
             var x = _image.X + _image.Width * Split;
             dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(0x55, 0, 0, 0)), null,
@@ -77,7 +77,7 @@ public sealed class CompareView : FrameworkElement
 
     private void Drag(Point p)
     {
-        if (Comparison != CompareStyle.SplitSlider || _image.Width <= 0) return;
+        if (Comparison != CompareStyle.Split || _image.Width <= 0) return;
         Split = Math.Clamp((p.X - _image.X) / _image.Width, 0, 1);
         InvalidateVisual();
         SplitChanged?.Invoke(Split);
@@ -86,13 +86,13 @@ public sealed class CompareView : FrameworkElement
     protected override void OnMouseMove(System.Windows.Input.MouseEventArgs e)
     {
         if (IsMouseCaptured) Drag(e.GetPosition(this));
-        Cursor = Comparison == CompareStyle.SplitSlider && _image.Contains(e.GetPosition(this))
+        Cursor = Comparison == CompareStyle.Split && _image.Contains(e.GetPosition(this))
             ? System.Windows.Input.Cursors.SizeWE : null;
     }
     protected override void OnMouseLeftButtonUp(System.Windows.Input.MouseButtonEventArgs e) => ReleaseMouseCapture();
     protected override void OnKeyDown(System.Windows.Input.KeyEventArgs e)
     {
-        if (Comparison == CompareStyle.SplitSlider && e.Key is System.Windows.Input.Key.Left or System.Windows.Input.Key.Right)
+        if (Comparison == CompareStyle.Split && e.Key is System.Windows.Input.Key.Left or System.Windows.Input.Key.Right)
         {
             Split = Math.Clamp(Split + (e.Key == System.Windows.Input.Key.Right ? .05 : -.05), 0, 1);
             InvalidateVisual(); SplitChanged?.Invoke(Split); e.Handled = true;

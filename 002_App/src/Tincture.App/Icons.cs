@@ -79,13 +79,13 @@ public static class Icons
     /// <paramref name="brushKey"/>.
     /// </summary>
     public static FrameworkElement Make(string name, double size, string brushKey = "T.Text",
-                                        Brush? brush = null, double weight = 1.6)
+                                        Brush? brush = null, double thickness = 1.6)
     {
         var (stroked, filled) = Get(name);
         var art = new Canvas { Width = 24, Height = 24 };
         if (stroked is not null)
         {
-            var stroke = new Path { Data = stroked, StrokeThickness = weight,
+            var stroke = new Path { Data = stroked, StrokeThickness = thickness,
                 StrokeLineJoin = PenLineJoin.Round, StrokeStartLineCap = PenLineCap.Round,
                 StrokeEndLineCap = PenLineCap.Round };
             if (brush is not null) stroke.Stroke = brush; else stroke.SetResourceReference(Shape.StrokeProperty, brushKey);

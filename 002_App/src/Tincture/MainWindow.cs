@@ -306,7 +306,7 @@ public sealed class MainWindow : Window
             PrintWindow(hwnd, memDc, 2); // PW_RENDERFULLCONTENT
             var crop = new Int32Rect(v.Left - r.Left, v.Top - r.Top, v.Right - v.Left, v.Bottom - v.Top);
             // GDI leaves the alpha byte undefined; the window is opaque, so drop to Bgr24.
-            var source = new FormatConvertedBitmap(Imaging.CreateBitmapSourceFromHBitmap(dib, IntPtr.Zero, crop,
+            var source = new FormatConvertedBitmap(System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(dib, IntPtr.Zero, crop,
                 BitmapSizeOptions.FromEmptyOptions()), PixelFormats.Bgr24, null, 0);
             var png = new PngBitmapEncoder();
             png.Frames.Add(BitmapFrame.Create(source));

@@ -26,8 +26,8 @@ public sealed class PreviewPane : Grid
     private readonly Spinner waiting = new(24) { HorizontalAlignment = HorizontalAlignment.Center,
         VerticalAlignment = VerticalAlignment.Center };
     private readonly Chip controls;
-    private readonly Segmented sources = [];
-    private readonly Segmented styles = [];
+    private readonly Segmented sources = new();
+    private readonly Segmented styles = new();
     private readonly CheckBox withEdit;
     private readonly Border controlsDivider;
     private readonly Chip status;
@@ -200,9 +200,9 @@ public sealed class PreviewPane : Grid
             sources.SetItems(sourceIDs.Select(s => ((UIElement)Ui.Text(m.Label(s), 13, "T.Text"),
                 (string?)m.Label(s))));
         }
-        sources.Select(Array.IndexOf(shownSources, m.PreviewSource), redraw: false);
-        styles.Select((int)m.CompareStyle, redraw: false);
-        bool offerSplit = m.Mode == Mode.Edit && m.PreviewSource == PreviewSource.Placeholder && m.Images.ContainsKey(Slot.EditAfter);
+        sources.Select(Array.IndexOf(shownSources, m.PreviewSource), animate: false);
+        styles.Select((int)m.CompareStyle, animate: false);
+        bool offerSplit = m.Mode == Mode.Edit && m.PreviewSource == PreviewSource.Input && m.Images.ContainsKey(Slot.EditAfter);
         withEdit.Visibility = offerSplit ? Win.Visibility.Visible : Win.Visibility.Collapsed;
         withEdit.IsChecked = m.CompareWithAfter;
 
