@@ -3,7 +3,7 @@ using Tincture.Core;
 
 namespace Tincture.Core.Tests;
 
-public class EditLearnerTests
+public sealed class EditLearnerTests
 {
     private static Vector3 Grade(Vector3 c) =>
         new(MathF.Pow(c.X, 0.8f) * 0.95f + 0.03f, c.Y * 0.9f + 0.05f * c.X, MathF.Pow(c.Z, 1.2f));
@@ -14,7 +14,7 @@ public class EditLearnerTests
         new(image.Width, image.Height, image.Pixels.Select(Grade).ToArray());
 
     [Fact]
-    public void Learns_a_smooth_grade_from_a_before_and_after()
+    public void LearnsASmoothGradeFromABeforeAndAfter()
     {
         var fit = EditLearner.Solve(EditLearner.Prepare(Before, Graded(Before), 33), 0.02f);
 
@@ -24,7 +24,7 @@ public class EditLearnerTests
     }
 
     [Fact]
-    public void More_smoothness_gives_a_smoother_table_and_no_smaller_error()
+    public void MoreSmoothnessGivesASmootherTableAndNoSmallerError()
     {
         var system = EditLearner.Prepare(Before, Graded(Before), 17);
         var loose = EditLearner.Solve(system, 0.001f);
@@ -35,7 +35,7 @@ public class EditLearnerTests
     }
 
     [Fact]
-    public void Nodes_no_colour_reaches_follow_their_neighbours()
+    public void NodesNoColourReachesFollowTheirNeighbours()
     {
         // A grey just past one node: that node gathers nearly all of the weight 64, its neighbours less than 1 each.
         var fit = EditLearner.Solve(EditLearner.Prepare(
@@ -46,7 +46,7 @@ public class EditLearnerTests
     }
 
     [Fact]
-    public void Resizes_an_after_of_the_same_shape_and_refuses_another()
+    public void ResizesAnAfterOfTheSameShapeAndRefusesAnother()
     {
         var twice = Graded(Before).Resized(480, 320);
         Assert.True(EditLearner.Solve(EditLearner.Prepare(Before, twice, 17), 0.02f).RmsError < 6f);

@@ -5,7 +5,7 @@ using System.Text;
 
 namespace Tincture.Core.Tests;
 
-public class IccProfileTests
+public sealed class IccProfileTests
 {
     // D50 colorants of the sRGB and Display P3 primaries.
     static readonly double[] SrgbColorants = [0.4360747, 0.2225045, 0.0139322, 0.3850649, 0.7168786, 0.0971045, 0.1430804, 0.0606169, 0.7141733];
@@ -13,7 +13,7 @@ public class IccProfileTests
     static readonly byte[] GammaOne = Curve("curv", [1.0]);
 
     [Fact]
-    public void Load_ConvertsAPngCarryingAProfile_LoadExactLeavesItAsStored()
+    public void LoadConvertsAPngCarryingAProfileAndLoadExactLeavesItAsStored()
     {
         var stored = new PixelBuffer(1, 1, new Vector3(0.2f, 0.6f, 0.8f));
         var png = Png.Encode(stored, sixteenBit: true);
@@ -35,7 +35,7 @@ public class IccProfileTests
     }
 
     [Fact]
-    public void ToSrgb_TakesColorantsThroughTheMatrixAndClamps()
+    public void ToSrgbTakesColorantsThroughTheMatrixAndClamps()
     {
         var image = new PixelBuffer(2, 1, [new(0.2f, 0.5f, 0.8f), new(1, 0, 0)]);
         var srgb = IccProfile.Parse(Profile("RGB ", SrgbColorants, GammaOne))!.ToSrgb(image);
@@ -53,7 +53,7 @@ public class IccProfileTests
     [InlineData("para", new[] { 2, 2, 2, -0.5, 0.1 }, 0.1, 0.1, 0.5, 0.35)]
     [InlineData("para", new[] { 3, 2, 1, 0, 0.5, 0.2 }, 0.1, 0.05, 0.5, 0.25)]
     [InlineData("para", new[] { 4, 2, 1, 0, 0.5, 0.2, 0.1, 0.2 }, 0.1, 0.25, 0.5, 0.35)]
-    public void ToSrgb_DecodesEachCurveKind(string type, double[] values, double low, double lowLinear, double high, double highLinear)
+    public void ToSrgbDecodesEachCurveKind(string type, double[] values, double low, double lowLinear, double high, double highLinear)
     {
         var image = new PixelBuffer(2, 1, [new((float)low), new((float)high)]);
         var srgb = IccProfile.Parse(Profile("RGB ", SrgbColorants, Curve(type, values)))!.ToSrgb(image);
@@ -62,7 +62,7 @@ public class IccProfileTests
     }
 
     [Fact]
-    public void Parse_GivesNullForWhatItCannotRead()
+    public void ParseGivesNullForWhatItCannotRead()
     {
         var good = Profile("RGB ", SrgbColorants, GammaOne);
         Assert.NotNull(IccProfile.Parse(good));
