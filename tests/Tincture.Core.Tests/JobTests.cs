@@ -45,6 +45,15 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
+    public void MatchGivesEmptyBandsTheNearestFilledBandsColour()
+    {
+        // Black fills the darkest band and yellow the lightest; the four between are empty.
+        var image = new PixelBuffer(600, 1, [.. Enumerable.Range(0, 600).Select(i => i < 550 ? Vector3.Zero : new Vector3(1f, 1f, 0f))]);
+        var bands = ColorMatcher.Analyse(image, image).Bands;
+        Assert.True((bands[4].SourceMean - bands[5].SourceMean).Length() < 1e-5f, $"{bands[4].SourceMean} against {bands[5].SourceMean}");
+    }
+
+    [Fact]
     public void HaldGradedAndReadBackGivesTheGrade()
     {
         static Vector3 Grade(Vector3 c) => new(c.X * c.X, 1 - c.Y, (c.Z + c.X) / 2);

@@ -178,12 +178,13 @@ public static class ColorMatcher
 		// Sparse bands inherit the nearest populated band's statistics, the lower one
 		// first at equal distance.
 		if (stats.All(s => s is null)) return Enumerable.Repeat(new Stat(Vector2.Zero, new Vector3(0.001f, 0f, 0.001f)), BandCount).ToArray();
+		var populated = (Stat?[])stats.Clone();
 		for (int b = 0; b < BandCount; b++)
 			if (stats[b] is null)
 				for (int r = 1; r < BandCount; r++)
 				{
-					if (b - r >= 0 && stats[b - r] is { } lower) { stats[b] = lower; break; }
-					if (b + r < BandCount && stats[b + r] is { } upper) { stats[b] = upper; break; }
+					if (b - r >= 0 && populated[b - r] is { } lower) { stats[b] = lower; break; }
+					if (b + r < BandCount && populated[b + r] is { } upper) { stats[b] = upper; break; }
 				}
 		return stats.Select(s => s!.Value).ToArray();
 	}

@@ -83,6 +83,7 @@ public sealed class MainWindow : Window
         bar.Items.Add(mode);
         var view = new MenuItem { Header = "_View" };
         _adjustmentsItem = Item("_Adjustments", "Ctrl+Alt+A", () => ShowInspector(_inspectorColumn.Width.Value == 0));
+        _adjustmentsItem.IsChecked = true;
         view.Items.Add(_adjustmentsItem);
         bar.Items.Add(view);
         var help = new MenuItem { Header = "_Help" };

@@ -264,9 +264,9 @@ public sealed class AppModel : INotifyPropertyChanged
         _images.Remove(slot);
         switch (slot)
         {
-            case Slot.LookReference: LookAnalysis = null; break;
-            case Slot.MatchSource or Slot.MatchReference: MatchAnalysis = null; break;
-            case Slot.EditBefore or Slot.EditAfter: _editSystem = null; EditFit = null; break;
+            case Slot.LookReference: LookAnalysis = null; Bump("look"); break;
+            case Slot.MatchSource or Slot.MatchReference: MatchAnalysis = null; Bump("match"); break;
+            case Slot.EditBefore or Slot.EditAfter: _editSystem = null; EditFit = null; Bump("edit"); _solve?.Cancel(); break;
             case Slot.Hald: HaldLut = null; break;
             case Slot.Preview: if (PreviewSource == PreviewSource.Photo) PreviewSource = DefaultPreviewSource(); break;
         }
