@@ -48,8 +48,8 @@ public static class ColorMatcher
 			}
 			else if (v >= hi)
 			{
-				float hin = Math.Min(1f, tHi + (1f - hi)); // last target *it* reaches
-				toneTable[i] = hi < 1f ? tHi + (hin - tHi) * ((v - hi) / (1f - hi)) : tHi;
+				float high = Math.Min(1f, tHi + (1f - hi)); // last target *it* reaches
+				toneTable[i] = hi < 1f ? tHi + (high - tHi) * ((v - hi) / (1f - hi)) : tHi;
 			}
 			else toneTable[i] = histR.Quantile(Cdf(sEdges, v));
 		}
@@ -111,10 +111,10 @@ public static class ColorMatcher
 			s += new Vector3(c.Y * c.Y, c.Y * c.Z, c.Z * c.Z);
 		}
 		float n = labs.Length;
-		m = V.Div(m, n);
+		m /= n;
 		// Diagonal floor: a chroma-free (neutral) image has zero AB variance, i.e. a
 		// singular covariance; the small floor keeps it positive-definite.
-		s = V.Div(s, n);
+		s /= n;
 		return new Vector3(s.X - m.X * m.X + 1e-5f, s.Y - m.X * m.Y, s.Z - m.Y * m.Y + 1e-5f);
 	}
 
@@ -169,8 +169,8 @@ public static class ColorMatcher
 		for (int b = 0; b < BandCount; b++)
 			if (weightSum[b] > 20f)
 			{
-				Vector2 mean = V.Div(sum[b], weightSum[b]);
-				Vector3 out2 = V.Div(sumOut[b], weightSum[b]);
+				Vector2 mean = sum[b] / weightSum[b];
+				Vector3 out2 = sumOut[b] / weightSum[b];
 				// Same small diagonal floor as the global covariance.
 				stats[b] = new Stat(mean, new Vector3(out2.X - mean.X * mean.X + 1e-5f,
 					out2.Y - mean.X * mean.Y, out2.Z - mean.Y * mean.Y + 1e-5f));
@@ -210,7 +210,7 @@ public static class ColorMatcher
 	{
 		float det = MathF.Sqrt(MathF.Max(s.X * s.Z - s.Y * s.Y, 0f));
 		float t = MathF.Sqrt(MathF.Max(s.X + s.Z + 2f * det, 1e-12f));
-		return V.Div(new Vector3(s.X + det, s.Y, s.Z + det), t);
+		return new Vector3(s.X + det, s.Y, s.Z + det) / t;
 	}
 
 	/// <summary>Monge–Kantorovich linear transfer of a source covariance onto a
@@ -232,7 +232,7 @@ public static class ColorMatcher
 		if (MathF.Abs(a.Y) > 1e-9f)
 		{
 			Vector2 raw = new(trace + gap - a.Z, a.Y);
-			v1 = V.Div(raw, raw.Length());
+			v1 = raw / raw.Length();
 		}
 		else v1 = a.X >= a.Z ? new Vector2(1f, 0f) : new Vector2(0f, 1f);
 		Vector2 v2 = new(-v1.Y, v1.X);

@@ -8,9 +8,6 @@ namespace Tincture.Core;
 /// </summary>
 public sealed class GradePipeline(IColorTransform? transform, float intensity, FineTune fineTune)
 {
-    /// <summary>Oklab L of 18 % grey, the contrast pivot.</summary>
-    private const float MidGrey = 0.5646f;
-
     public Lut3D MakeLut(int size) => Lut3D.Build(size, Apply);
 
     private Vector3 Apply(Vector3 rgb)
@@ -20,7 +17,7 @@ public sealed class GradePipeline(IColorTransform? transform, float intensity, F
         var lab = ColorMath.SrgbToOklab(graded);
         var a = lab.Y * (1 + fineTune.Saturation) + 0.03f * fineTune.Tint;
         var b = lab.Z * (1 + fineTune.Saturation) + 0.03f * fineTune.Temperature;
-        var lightness = ToneShapes.Contrast(lab.X, 1 + 0.5f * fineTune.Contrast, MidGrey);
+        var lightness = ToneShapes.Contrast(lab.X, 1 + 0.5f * fineTune.Contrast, ToneShapes.MidGrey);
         return ColorMath.OklabToSrgb(new Vector3(lightness, a, b));
     }
 }

@@ -26,8 +26,8 @@ public static class LookExtractor
 
         var low = luma.Quantile(0.005f);
         var high = luma.Quantile(0.995f);
-        var median = luma.Quantile(0.25f);
-        var ipr = luma.Quantile(0.75f) - median;
+        var lowerQuartile = luma.Quantile(0.25f);
+        var ipr = luma.Quantile(0.75f) - lowerQuartile;
         var contrast = Num.Clamp(MathF.Pow(ipr / MathF.Max(high - low, 0.05f) / 0.36f, 0.5f), 0.9f, 1.15f);
 
         var analysis = new LookAnalysis
@@ -94,8 +94,8 @@ public static class LookExtractor
             var p = 1f / (width * width);
             var sum = new Vector2[n];
             var wsum = new float[n];
-            var stSum = new float[n];
-            var soSum = new float[n];
+            var shareSum = new float[n];
+            var strengthSum = new float[n];
 
             foreach (var o in labs)
             {
@@ -116,16 +116,16 @@ public static class LookExtractor
                     var wH = share * accH * MathF.Exp(-residual * p);
                     sum[band] += ab * wH;
                     wsum[band] += wH;
-                    stSum[band] += share;
-                    soSum[band] += share * accS * MathF.Exp(-residual * areaPerChroma);
+                    shareSum[band] += share;
+                    strengthSum[band] += share * accS * MathF.Exp(-residual * areaPerChroma);
                 }
             }
 
             for (var b = 0; b < n; b++)
             {
-                if (wsum[b] > 1e-6f) tints[b] = V.Div(sum[b], wsum[b]);
-                strength[b] = stSum[b] > 0 ? soSum[b] / stSum[b] : 0;
-                support[b] = stSum[b];
+                if (wsum[b] > 1e-6f) tints[b] = sum[b] / wsum[b];
+                strength[b] = shareSum[b] > 0 ? strengthSum[b] / shareSum[b] : 0;
+                support[b] = shareSum[b];
             }
         }
 
@@ -196,15 +196,15 @@ public static class LookExtractor
         }
 
         // The centres are seeded on a ring at the median chroma of the residuals.
-        var areaChroma = new Histogram(256, 0, 0.4f);
-        foreach (var o in residuals) areaChroma.Add(new Vector2(o.X, o.Y).Length(), 1);
-        var halfRange = areaChroma.Quantile(0.5f);
+        var residualChroma = new Histogram(256, 0, 0.4f);
+        foreach (var o in residuals) residualChroma.Add(new Vector2(o.X, o.Y).Length(), 1);
+        var medianChroma = residualChroma.Quantile(0.5f);
 
         var centres = new Vector2[Zones];
         for (var z = 0; z < Zones; z++)
         {
             var angle = z / (float)Zones * MathF.Tau + 0.3f;
-            centres[z] = new Vector2(MathF.Cos(angle), MathF.Sin(angle)) * halfRange;
+            centres[z] = new Vector2(MathF.Cos(angle), MathF.Sin(angle)) * medianChroma;
         }
 
         // k-means over the residual chroma plane, keeping each cluster's mean lightness alongside.
@@ -232,7 +232,7 @@ public static class LookExtractor
             for (var z = 0; z < Zones; z++)
             {
                 if (counts[z] <= 0) continue;
-                centres[z] = V.Div(sums[z], counts[z]);
+                centres[z] = sums[z] / counts[z];
                 lightness[z] = lSums[z] / counts[z];
             }
         }
@@ -247,7 +247,7 @@ public static class LookExtractor
 
             var h = hues[k];
             var combined = h.count + counts[z];
-            hues[k] = (V.Div(h.centre * h.count + centres[z] * counts[z], combined),
+            hues[k] = ((h.centre * h.count + centres[z] * counts[z]) / combined,
                        (h.lightness * h.count + lightness[z] * counts[z]) / combined,
                        combined);
         }

@@ -20,7 +20,7 @@ public sealed class LookTransform : IColorTransform
         var black = analysis.BlackLevel * tone;
         var white = 1 - (1 - analysis.WhiteLevel) * tone;
         var exponent = 1 + (analysis.Contrast - 1) * tone;
-        _tone = new(x => black + (white - black) * ToneShapes.Contrast(x, exponent, 0.5646f));
+        _tone = new(x => black + (white - black) * ToneShapes.Contrast(x, exponent, ToneShapes.MidGrey));
 
         _saturation = MathF.Max(0, 1 + (analysis.Saturation - 1) * settings.Saturation);
 

@@ -22,10 +22,10 @@ public static class LutReader
         float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
 
     /// <summary>The .cube format is lines of three floats with the red channel varying fastest, which is exactly our internal order.</summary>
-    public static (Lut3D Lut, string Title) Cube(string text)
+    public static (Lut3D Lut, string? Title) Cube(string text)
     {
         int n = 0;
-        string title = null;
+        string? title = null;
         var values = new List<Vector3>();
         foreach (var raw in Lines(text))
         {

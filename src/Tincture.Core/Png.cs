@@ -28,7 +28,7 @@ public static class Png
             throw new PngException("not a PNG file");
         }
         int width = 0, height = 0, depth = 0, colourType = 0, interlace = 0;
-        byte[]? palette = null, paletteAlpha = null, iccCompressed = null;
+        byte[]? palette = null, paletteAlpha = null, iccProfile = null;
         bool hasIcc = false;
         bool hasSrgb = false;
         var idat = new MemoryStream();
@@ -56,7 +56,7 @@ public static class Png
                 case "iCCP":
                     // Profile name (Latin-1, null-terminated), then the profile zlib-compressed.
                     hasIcc = true;
-                    iccCompressed = Inflate(body[(body.IndexOf((byte)0) + 2)..]);
+                    iccProfile = Inflate(body[(body.IndexOf((byte)0) + 2)..]);
                     break;
                 case "sRGB": hasSrgb = true; break;
                 case "IDAT": idat.Write(body); break;
@@ -91,9 +91,9 @@ public static class Png
         }
         idat.Position = 0;
         using var zlib = new ZLibStream(idat, CompressionMode.Decompress);
-        using var raw_ = new MemoryStream();
-        zlib.CopyTo(raw_);
-        byte[] raw = raw_.ToArray();
+        using var inflated = new MemoryStream();
+        zlib.CopyTo(inflated);
+        byte[] raw = inflated.ToArray();
 
         int bitsPerPixel = channels * depth;
         int bpp = Math.Max(1, bitsPerPixel / 8); // bytes per pixel for filtering
@@ -150,21 +150,21 @@ public static class Png
         else
         {
             // Adam7: seven reduced images, each filtered on its own.
-            ReadOnlySpan<(int X0, int Y0, int Step, int Step2)> passes = [
+            ReadOnlySpan<(int X0, int Y0, int StepX, int StepY)> passes = [
                 (0, 0, 8, 8), (4, 0, 8, 8), (0, 4, 4, 8), (2, 0, 4, 4),
                 (0, 2, 2, 4), (1, 0, 2, 2), (0, 1, 1, 2)];
             foreach (var pass in passes)
             {
-                int pw = (width - pass.X0 + pass.Step - 1) / pass.Step;
-                int ph = (height - pass.Y0 + pass.Step2 - 1) / pass.Step2;
+                int pw = (width - pass.X0 + pass.StepX - 1) / pass.StepX;
+                int ph = (height - pass.Y0 + pass.StepY - 1) / pass.StepY;
                 if (pw <= 0 || ph <= 0)
                 {
                     continue;
                 }
-                start = Unfilter(raw, start, pw, ph, bitsPerPixel, bpp, Sink, pass.X0, pass.Y0, pass.Step, pass.Step2);
+                start = Unfilter(raw, start, pw, ph, bitsPerPixel, bpp, Sink, pass.X0, pass.Y0, pass.StepX, pass.StepY);
             }
         }
-        return new PngImage(new PixelBuffer(width, height, pixels), depth, alpha, hasIcc, hasSrgb, iccCompressed);
+        return new PngImage(new PixelBuffer(width, height, pixels), depth, alpha, hasIcc, hasSrgb, iccProfile);
     }
 
     delegate void RowSink(int x, int fullX, int fullY, ReadOnlySpan<byte> row);
@@ -192,7 +192,7 @@ public static class Png
                 int upLeft = i >= bpp ? prior[i - bpp] : 0;
                 row[i] = type switch
                 {
-                    0 => (byte)row[i],
+                    0 => row[i],
                     1 => (byte)(row[i] + left),
                     2 => (byte)(row[i] + up),
                     3 => (byte)(row[i] + ((left + up) >> 1)),

@@ -11,4 +11,4 @@ public sealed class PngException : Exception
 }
 
 /// <summary>A decoded PNG image with its bit depth, alpha and colour tagging.</summary>
-public sealed record PngImage(PixelBuffer Pixels, int BitDepth, bool HasAlpha, bool HasIccProfile, bool IsSrgbTagged, byte[] IccProfile = null);
+public sealed record PngImage(PixelBuffer Pixels, int BitDepth, bool HasAlpha, bool HasIccProfile, bool IsSrgbTagged, byte[]? IccProfile = null);

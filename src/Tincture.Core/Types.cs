@@ -159,11 +159,3 @@ public sealed class Curve1D
         return Table[i] + (Table[i + 1] - Table[i]) * t;
     }
 }
-
-/// <summary>Component-wise division of a vector by a scalar.</summary>
-internal static class V
-{
-    public static Vector2 Div(Vector2 v, float s) => new(v.X / s, v.Y / s);
-
-    public static Vector3 Div(Vector3 v, float s) => new(v.X / s, v.Y / s, v.Z / s);
-}
