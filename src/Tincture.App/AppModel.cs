@@ -17,7 +17,7 @@ namespace Tincture.App;
 /// <summary>
 /// The whole state of the window. Everything renders against this object.
 /// Analysis lives in <c>Tincture.Core</c>; this class only sequences it and
-/// keeps the UI honest about what is happening (issue 3).
+/// keeps the UI honest about what is happening.
 /// </summary>
 public sealed class AppModel : INotifyPropertyChanged
 {
@@ -28,7 +28,7 @@ public sealed class AppModel : INotifyPropertyChanged
     Mode _mode;
 
     readonly Dictionary<Slot, LoadedImage> _images = new();
-    /// <summary>Which wells are decoding right now, so they can show a spinner (issue 3).</summary>
+    /// <summary>Which wells are decoding right now, so they can show a spinner.</summary>
     readonly HashSet<Slot> _loading = new();
     public IReadOnlyDictionary<Slot, LoadedImage> Images => _images;
     public bool IsLoading(Slot s) => _loading.Contains(s);
@@ -64,7 +64,7 @@ public sealed class AppModel : INotifyPropertyChanged
     public CompareStyle CompareStyle { get => _compareStyle; set { _compareStyle = value; Changed(nameof(CompareStyle)); } }
     CompareStyle _compareStyle;
 
-    /// <summary>In Edit this compares your real after photo instead of the learned LUT (issue 37).</summary>
+    /// <summary>In Edit this compares your real after photo instead of the learned LUT.</summary>
     public bool CompareWithAfter { get => _compareWithAfter; set { _compareWithAfter = value; Changed(nameof(CompareWithAfter)); } }
     bool _compareWithAfter;
 
@@ -76,7 +76,7 @@ public sealed class AppModel : INotifyPropertyChanged
     public Vector3[] NeutralCurve { get; private set; } = [];
     public TintDot[] TintDots { get; private set; } = [];
 
-    // Export (issue 16: LUTs only)
+    // Export
     public string LutName { get => _lutName; set { _lutName = value; Changed(nameof(LutName)); } }
     string _lutName = "";
     public ExportChoice ExportChoice { get => _exportChoice; set { _exportChoice = value; Changed(nameof(ExportChoice)); if (!Capturing) { _settings.ExportChoice = ExportText.Key(value); _settings.Save(); } } }
@@ -102,7 +102,7 @@ public sealed class AppModel : INotifyPropertyChanged
         ScheduleRebuild();
     }
 
-    // MARK: Derived state
+    // Derived state
 
     public bool   HasResult => Mode switch
     {
@@ -129,7 +129,7 @@ public sealed class AppModel : INotifyPropertyChanged
         }
     }
 
-    // MARK: Labels and drop targets
+    // Labels and drop targets
 
     public string Label(PreviewSource source) => source switch
     {
@@ -153,15 +153,15 @@ public sealed class AppModel : INotifyPropertyChanged
         && PreviewSource == PreviewSource.Input
         && _images.ContainsKey(Slot.EditAfter);
 
-    /// <summary>The right-hand comparison image: your after photo in Edit (issue 37), else the original.</summary>
+    /// <summary>The right-hand comparison image: your after photo in Edit, else the original.</summary>
     public BitmapSource? CompareImage => ShowsRealEdit ? Imaging.Bitmap(_images[Slot.EditAfter].Pixels) : PreviewOriginal;
 
     public string CompareLabel => ShowsRealEdit ? "Your edit" : "Original";
 
-    /// <summary>The next empty well, so "Open…" needs no choice (issue 29).</summary>
+    /// <summary>The next empty well, so "Open…" needs no choice.</summary>
     public Slot DropSlot => ModeText.Slots(Mode).FirstOrDefault(s => !_images.ContainsKey(s), ModeText.Slots(Mode)[0]);
 
-    /// <summary>A human sentence for the current result; nothing when there isn't one (issue 27).</summary>
+    /// <summary>A human sentence for the current result; nothing when there isn't one.</summary>
     public string? StatusText
     {
         get
@@ -196,7 +196,7 @@ public sealed class AppModel : INotifyPropertyChanged
         }
     }
 
-    /// <summary>The pipeline the current adjustments describe. Same method the tests run (issue 21).</summary>
+    /// <summary>The pipeline the current adjustments describe.</summary>
     public GradePipeline CurrentPipeline() => new(Mode switch
     {
         Mode.Look  => LookAnalysis  is { } a ? new LookTransform(a, LookSettings)   : null,
@@ -205,9 +205,9 @@ public sealed class AppModel : INotifyPropertyChanged
         _          => HaldLut,
     }, (float)Intensity, FineTune);
 
-    // MARK: Actions
+    // Actions
 
-    /// <summary>Opens the next empty well (issue 29), so the open button never asks you to choose a well first.</summary>
+    /// <summary>Opens the next empty well, so the open button never asks you to choose a well first.</summary>
     public void OpenImage() => ChooseImage(DropSlot);
 
     public void ChooseImage(Slot slot)
@@ -216,7 +216,7 @@ public sealed class AppModel : INotifyPropertyChanged
         if (dialog.ShowDialog(Application.Current.MainWindow) is true) Load(dialog.FileName, slot);
     }
 
-    /// <summary>Decodes off the UI thread, and only applies the result if nothing newer has arrived (issue 31).</summary>
+    /// <summary>Decodes off the UI thread, and only applies the result if nothing newer has arrived.</summary>
     public async void Load(string path, Slot slot)
     {
         _loading.Add(slot);
@@ -244,7 +244,7 @@ public sealed class AppModel : INotifyPropertyChanged
             }
             DidLoad(slot);
         }
-        catch (Core.ImageLoaderException ex) { if (IsCurrent(key, generation)) Show(ex, "Couldn’t open the image"); }
+        catch (ImageLoaderException ex) { if (IsCurrent(key, generation)) Show(ex, "Couldn’t open the image"); }
         catch (HaldException ex)     { if (IsCurrent(key, generation)) Show(ex, "Couldn’t open the image"); }
         catch (PngException ex)      { if (IsCurrent(key, generation)) Show(ex, "Couldn’t open the image"); }
         catch (IOException ex)       { if (IsCurrent(key, generation)) Show(ex, "Couldn’t open the image"); }
@@ -304,7 +304,7 @@ public sealed class AppModel : INotifyPropertyChanged
         Changed(nameof(HasResult));
     }
 
-    /// <summary>Fills in the LUT name from what was loaded, but never overwrites one the user typed (issue 8).</summary>
+    /// <summary>Fills in the LUT name from what was loaded, but never overwrites one the user typed.</summary>
     void SuggestName(string name)
     {
         if (LutName.Length == 0 || LutName == _autoName) { LutName = name; _autoName = name; }
@@ -314,7 +314,7 @@ public sealed class AppModel : INotifyPropertyChanged
     void ModeChanged()
     {
         PreviewSource = DefaultPreviewSource();
-        CompareWithAfter = false; // it was this mode's preference (issue 40); carry it over neither way
+        CompareWithAfter = false; // it was this mode's preference; carry it over neither way
         if (CurrentAutoName() is { } suggestion) SuggestName(suggestion);
         Changed(nameof(HasResult));
         ScheduleRebuild();
@@ -334,11 +334,11 @@ public sealed class AppModel : INotifyPropertyChanged
         _ => PreviewSource.Input,
     };
 
-    // MARK: Analysis, with generation counters (issue 32)
+    // Analysis, with generation counters
 
     int Bump(string key)
     {
-        var next = (_generations.GetValueOrDefault(key)) + 1;
+        var next = _generations.GetValueOrDefault(key) + 1;
         _generations[key] = next;
         return next;
     }
@@ -357,8 +357,8 @@ public sealed class AppModel : INotifyPropertyChanged
             Changed(nameof(HasResult));
             ScheduleRebuild();
         }
-        catch (Core.EditLearnerException ex) { if (IsCurrent(key, generation)) Show(ex, "Couldn’t analyse the images"); }
-        catch (Core.ImageLoaderException ex) { if (IsCurrent(key, generation)) Show(ex, "Couldn’t analyse the images"); }
+        catch (EditLearnerException ex) { if (IsCurrent(key, generation)) Show(ex, "Couldn’t analyse the images"); }
+        catch (ImageLoaderException ex) { if (IsCurrent(key, generation)) Show(ex, "Couldn’t analyse the images"); }
         catch (InvalidOperationException ex) { if (IsCurrent(key, generation)) Show(ex, "Couldn’t analyse the images"); }
         catch (ArgumentException ex) { if (IsCurrent(key, generation)) Show(ex, "Couldn’t analyse the images"); }
         finally { Busy--; }
@@ -387,13 +387,13 @@ public sealed class AppModel : INotifyPropertyChanged
         Analyse("edit", () =>
         {
             var system = EditLearner.Prepare(before.Pixels, after.Pixels, 33);
-            return (system, EditLearner.Solve(system, smoothness));
-        }, result => { _editSystem = result.system; EditFit = result.Item2; });
+            return (system, fit: EditLearner.Solve(system, smoothness));
+        }, result => { _editSystem = result.system; EditFit = result.fit; });
     }
 
     CancellationTokenSource? _solve;
 
-    /// <summary>Re-solving after a smoothness change is the cheap path that makes the slider feel live (issue 13).</summary>
+    /// <summary>Re-solving after a smoothness change is the cheap path that makes the slider feel live.</summary>
     async void ScheduleSolve()
     {
         _solve?.Cancel();
@@ -412,12 +412,12 @@ public sealed class AppModel : INotifyPropertyChanged
         finally { Busy--; }
     }
 
-    // MARK: Preview
+    // Preview
 
     CancellationTokenSource? _rebuild;
     bool _rendering;
 
-    /// <summary>Cancels the previous render and waits a beat, so dragging a slider renders once at the end (issue 13).</summary>
+    /// <summary>Cancels the previous render and waits a beat, so dragging a slider renders once at the end.</summary>
     public async void ScheduleRebuild()
     {
         _rebuild?.Cancel();
@@ -445,17 +445,17 @@ public sealed class AppModel : INotifyPropertyChanged
     void RefreshGraphs(Lut3D lut)
     {
         NeutralCurve = Enumerable.Range(0, lut.Size).Select(i => lut[i, i, i]).ToArray();
-        TintDots = new[] { ("S", 0.18f), ("M", 0.5f), ("H", 0.85f) }
+        TintDots = new[] { (Id: "S", Grey: 0.18f), (Id: "M", Grey: 0.5f), (Id: "H", Grey: 0.85f) }
             .Select(t =>
             {
-                var rgb = lut.Sample(new(t.Item2));
+                var rgb = lut.Sample(new(t.Grey));
                 var lab = ColorMath.SrgbToOklab(rgb);
-                return new TintDot(t.Item1, new(lab.Y, lab.Z), rgb);
+                return new TintDot(t.Id, new(lab.Y, lab.Z), rgb);
             })
             .ToArray();
     }
 
-    // MARK: Toolbar actions
+    // Toolbar actions
 
     public void ResetAdjustments()
     {
@@ -466,7 +466,7 @@ public sealed class AppModel : INotifyPropertyChanged
         FineTune = default;
     }
 
-    #region ### Export (issue 16: LUTs only) ###
+    #region Export
 
     public void Export()
     {
@@ -494,7 +494,7 @@ public sealed class AppModel : INotifyPropertyChanged
             AddExtension = true, OverwritePrompt = true,
         };
         if (_settings.ExportDirectory is { } folder && Directory.Exists(folder)) dialog.InitialDirectory = folder;
-        if (dialog.ShowDialog(Application.Current.MainWindow) != true) return; // cancelling exports nothing (issue 9)
+        if (dialog.ShowDialog(Application.Current.MainWindow) != true) return; // cancelling exports nothing
         _settings.ExportDirectory = Path.GetDirectoryName(dialog.FileName);
         _settings.Save();
 
@@ -523,7 +523,7 @@ public sealed class AppModel : INotifyPropertyChanged
         }
         catch (IOException ex) { Show(ex, "Couldn’t save the LUT"); }
         catch (UnauthorizedAccessException ex) { Show(ex, "Couldn’t save the LUT"); }
-        catch (Core.ImageLoaderException ex) { Show(ex, "Couldn’t save the LUT"); }
+        catch (ImageLoaderException ex) { Show(ex, "Couldn’t save the LUT"); }
         finally { Busy--; done?.TrySetResult(); }
     }
 
@@ -546,7 +546,7 @@ public sealed class AppModel : INotifyPropertyChanged
         }
         catch (IOException ex) { Show(ex, "Couldn’t save the HALD image"); }
         catch (UnauthorizedAccessException ex) { Show(ex, "Couldn’t save the HALD image"); }
-        catch (Core.ImageLoaderException ex) { Show(ex, "Couldn’t save the HALD image"); }
+        catch (ImageLoaderException ex) { Show(ex, "Couldn’t save the HALD image"); }
     }
 
     /// <summary>Replaces characters that can't appear in a file name with dashes.</summary>
@@ -588,7 +588,7 @@ public sealed class AppModel : INotifyPropertyChanged
         MessageBox.Show(Application.Current.MainWindow, message, title, MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
-    #region ### Launch overrides (the capture seam) ###
+    #region Launch overrides (the capture seam)
 
     public static readonly bool Capturing = Environment.GetEnvironmentVariable("TINCTURE_CAPTURE") is not null;
 

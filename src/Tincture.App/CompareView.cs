@@ -53,7 +53,7 @@ public sealed class CompareView : FrameworkElement
             var c = new Point(x, _image.Y + _image.Height / 2);
             dc.DrawEllipse(Theme.Brush("T.Chip"), new Pen(Theme.Brush("T.ChipStroke"), 1), c, 14, 14);
             // Grab-chip glyph: two chevrons pointing apart.
-            var g = System.Windows.Media.Geometry.Parse("M9,7 L4,12 L9,17 M15,7 L20,12 L15,17");
+            var g = Geometry.Parse("M9,7 L4,12 L9,17 M15,7 L20,12 L15,17");
             dc.PushTransform(new TranslateTransform(c.X - 7, c.Y - 7));
             dc.PushTransform(new ScaleTransform(14.0 / 24, 14.0 / 24));
             dc.DrawGeometry(null, new Pen(Theme.Brush("T.Text"), 2.6)

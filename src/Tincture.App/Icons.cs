@@ -14,7 +14,7 @@ namespace Tincture.App;
 public static class Icons
 {
     // name → (stroked, filled) path data. A null or empty layer is not drawn.
-    private static readonly Dictionary<string, (string Stroked, string? Filled)> Shapes = new()
+    private static readonly Dictionary<string, (string? Stroked, string? Filled)> Shapes = new()
     {
         ["look"] = // three overlapping rings
             ("M17.5,8.5 A5.5,5.5 0 1 1 6.5,8.5 A5.5,5.5 0 1 1 17.5,8.5 Z"

@@ -130,14 +130,14 @@ public sealed class Inspector : ScrollViewer
         _grid.SetItems(new[] { 17, 33, 65 }.Select(n => ((UIElement)Ui.With(Ui.Text(n.ToString(System.Globalization.CultureInfo.InvariantCulture), 13), t =>
         {
             t.MinWidth = 26;
-            t.TextAlignment = System.Windows.TextAlignment.Center;
+            t.TextAlignment = TextAlignment.Center;
         }), $"{n}-point cube")));
         _grid.SelectionChanged += i => _model.ExportSize = new[] { 17, 33, 65 }[i];
         export.Children.Add(Labelled("Grid", _grid));
         _compatibility = Ui.With(Ui.Text("", 12, T.Secondary), t => { t.TextWrapping = TextWrapping.Wrap; t.Margin = new Thickness(0, 10, 0, 0); });
         export.Children.Add(_compatibility);
         var exportButton = Ui.AccentButton("Export LUT…", "export", () => _model.Export(), primary: true);
-        exportButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
+        exportButton.HorizontalAlignment = HorizontalAlignment.Stretch;
         exportButton.Margin = new Thickness(0, 12, 0, 0);
         exportButton.ToolTip = "Export the LUT (Ctrl+E)";
         export.Children.Add(exportButton);
@@ -185,7 +185,7 @@ public sealed class Inspector : ScrollViewer
         stack.Children.Add(new Square { Child = content });
         stack.Children.Add(Ui.With(Ui.Text(caption, 11, T.Secondary), t =>
         {
-            t.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+            t.HorizontalAlignment = HorizontalAlignment.Center;
             t.Margin = new Thickness(0, 5, 0, 0);
         }));
         return stack;
@@ -199,8 +199,8 @@ public sealed class Inspector : ScrollViewer
             return Ui.With(control, c => c.Margin = new Thickness(0, 0, 0, 10));
         }
         var row = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
-        var text = Ui.With(Ui.Text(label, 13), t => t.VerticalAlignment = System.Windows.VerticalAlignment.Center);
-        control.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+        var text = Ui.With(Ui.Text(label, 13), t => t.VerticalAlignment = VerticalAlignment.Center);
+        control.HorizontalAlignment = HorizontalAlignment.Right;
         DockPanel.SetDock(control, Dock.Right);
         row.Children.Add(control);
         row.Children.Add(text);
@@ -324,8 +324,8 @@ public sealed class Inspector : ScrollViewer
         Dispatcher.BeginInvoke(new Action(() =>
         {
             UpdateLayout();
-            var y = card.TransformToAncestor((Visual)((ContentControl)this).Content)
-                .Transform(new System.Windows.Point()).Y;
+            var y = card.TransformToAncestor((Visual)Content)
+                .Transform(new Point()).Y;
             ScrollToVerticalOffset(Math.Max(0, y - 14));
         }), System.Windows.Threading.DispatcherPriority.Loaded);
     }

@@ -172,13 +172,13 @@ public sealed class MainWindow : Window
         var line = new FrameworkElementFactory(typeof(Border)); line.SetValue(WidthProperty, 1.0);
         line.SetValue(HorizontalAlignmentProperty, HorizontalAlignment.Center);
         line.SetResourceReference(Border.BackgroundProperty, "T.Divider");
-        var base_ = new FrameworkElementFactory(typeof(Grid));
-        base_.SetValue(Panel.BackgroundProperty, Brushes.Transparent); base_.AppendChild(line);
+        var strip = new FrameworkElementFactory(typeof(Grid));
+        strip.SetValue(Panel.BackgroundProperty, Brushes.Transparent); strip.AppendChild(line);
         var splitter = new GridSplitter
         {
             Width = 7, Margin = new Thickness(-3, 0, -3, 0), HorizontalAlignment = HorizontalAlignment.Stretch,
             ResizeBehavior = GridResizeBehavior.PreviousAndNext, Focusable = false, Cursor = Cursors.SizeWE,
-            Template = new ControlTemplate(typeof(GridSplitter)) { VisualTree = base_ }
+            Template = new ControlTemplate(typeof(GridSplitter)) { VisualTree = strip }
         };
         Panel.SetZIndex(splitter, 10);
         return splitter;
@@ -206,7 +206,7 @@ public sealed class MainWindow : Window
             return;
         }
         try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); }
-        catch (System.ComponentModel.Win32Exception ex) { AppModel.Alert("Couldn’t open the user manual", ex.Message); }
+        catch (Win32Exception ex) { AppModel.Alert("Couldn’t open the user manual", ex.Message); }
     }
 
     /// <summary>Give the window the saved size and position if they are sane, and restore a

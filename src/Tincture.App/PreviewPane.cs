@@ -5,8 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 
-using Win = System.Windows;
-
 namespace Tincture.App;
 
 /// <summary>The preview: an empty state that invites an image, or — with both images loaded —
@@ -130,13 +128,13 @@ public sealed class PreviewPane : Grid
         };
         bar.Children.Add(toast);
 
-        var content2 = new StackPanel { Orientation = Orientation.Horizontal };
+        var statusContent = new StackPanel { Orientation = Orientation.Horizontal };
         statusIcon.Margin = new Thickness(0, 0, 8, 0);
-        content2.Children.Add(statusIcon);
+        statusContent.Children.Add(statusIcon);
         statusText = Ui.With(Ui.Text("", 13.5, "T.Text"), t => t.VerticalAlignment = VerticalAlignment.Center);
-        content2.Children.Add(statusText);
-        status = new Chip(content2, 14, 7) { HorizontalAlignment = HorizontalAlignment.Center };
-        AutomationProperties.SetLiveSetting(statusText, System.Windows.Automation.AutomationLiveSetting.Polite);
+        statusContent.Children.Add(statusText);
+        status = new Chip(statusContent, 14, 7) { HorizontalAlignment = HorizontalAlignment.Center };
+        AutomationProperties.SetLiveSetting(statusText, AutomationLiveSetting.Polite);
         bar.Children.Add(status);
         Children.Add(bar);
 
@@ -165,30 +163,30 @@ public sealed class PreviewPane : Grid
     {
         var m = model;
         bool showEmpty = m.ShowsEmptyState;
-        empty.Visibility = showEmpty ? Win.Visibility.Visible : Win.Visibility.Collapsed;
-        controls.Visibility = showEmpty ? Win.Visibility.Collapsed : Win.Visibility.Visible;
+        empty.Visibility = showEmpty ? Visibility.Visible : Visibility.Collapsed;
+        controls.Visibility = showEmpty ? Visibility.Collapsed : Visibility.Visible;
 
         if (showEmpty)
         {
             if (!modeIcons.TryGetValue(m.Mode, out var icon)) modeIcons[m.Mode] = icon = Icons.Make(ModeText.Symbol(m.Mode), 54, "T.Accent", thickness: 1);
             if (!ReferenceEquals(emptyIcon.Content, icon)) emptyIcon.Content = icon;
             emptyTitle.Text = ModeText.EmptyTitle(m.Mode); emptyDetail.Text = ModeText.EmptyDetail(m.Mode);
-            emptyIdentity.Visibility = m.Mode == Mode.Hald ? Win.Visibility.Visible : Win.Visibility.Collapsed;
+            emptyIdentity.Visibility = m.Mode == Mode.Hald ? Visibility.Visible : Visibility.Collapsed;
             emptyOutline.SetResourceReference(Shape.StrokeProperty, targeted ? "T.Accent" : "T.WellStroke");
             // The accent ring is the strongest single cue that the drop will land, so it gets the heavier weight too.
             emptyOutline.StrokeThickness = targeted ? 2.5 : 1.5;
         }
 
         // With both images loaded, the compare view takes over.
-        var photo = m.PreviewGraded;
-        var orig = m.CompareImage;
-        bool comparing = !showEmpty && photo != null && orig != null;
-        compare.Visibility = comparing ? Win.Visibility.Visible : Win.Visibility.Collapsed;
-        waiting.Visibility = !showEmpty && !comparing ? Win.Visibility.Visible : Win.Visibility.Collapsed;
+        var graded = m.PreviewGraded;
+        var original = m.CompareImage;
+        bool comparing = !showEmpty && graded != null && original != null;
+        compare.Visibility = comparing ? Visibility.Visible : Visibility.Collapsed;
+        waiting.Visibility = !showEmpty && !comparing ? Visibility.Visible : Visibility.Collapsed;
 
         if (comparing)
         {
-            compare.Original = orig; compare.Graded = photo; compare.Comparison = m.CompareStyle;
+            compare.Original = original; compare.Graded = graded; compare.Comparison = m.CompareStyle;
             compare.Split = m.Split; compare.OriginalLabel = m.CompareLabel;
             compare.InvalidateVisual();
         }
@@ -203,18 +201,18 @@ public sealed class PreviewPane : Grid
         sources.Select(Array.IndexOf(shownSources, m.PreviewSource), animate: false);
         styles.Select((int)m.CompareStyle, animate: false);
         bool offerSplit = m.Mode == Mode.Edit && m.PreviewSource == PreviewSource.Input && m.Images.ContainsKey(Slot.EditAfter);
-        withEdit.Visibility = offerSplit ? Win.Visibility.Visible : Win.Visibility.Collapsed;
+        withEdit.Visibility = offerSplit ? Visibility.Visible : Visibility.Collapsed;
         withEdit.IsChecked = m.CompareWithAfter;
 
         bool working = m.Busy > 0 || m.AnyLoading;
         string? text = m.StatusText;
-        status.Visibility = working || text != null ? Win.Visibility.Visible : Win.Visibility.Collapsed;
-        var icon2 = working ? (FrameworkElement)spinner : sparkles;
-        if (!ReferenceEquals(statusIcon.Content, icon2)) statusIcon.Content = icon2;
+        status.Visibility = working || text != null ? Visibility.Visible : Visibility.Collapsed;
+        var statusSymbol = working ? (FrameworkElement)spinner : sparkles;
+        if (!ReferenceEquals(statusIcon.Content, statusSymbol)) statusIcon.Content = statusSymbol;
         statusText.Text = working ? "Analysing…" : (text ?? "");
 
-        toast.Visibility = m.Toast == null ? Win.Visibility.Collapsed : Win.Visibility.Visible;
+        toast.Visibility = m.Toast == null ? Visibility.Collapsed : Visibility.Visible;
         toastText.Text = m.Toast?.Message ?? "";
-        toastShow.Visibility = m.Toast?.Path == null ? Win.Visibility.Collapsed : Win.Visibility.Visible;
+        toastShow.Visibility = m.Toast?.Path == null ? Visibility.Collapsed : Visibility.Visible;
     }
 }

@@ -1,15 +1,7 @@
 using System.IO;
 using System.IO.Pipes;
 using System.Text;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Documents;
-using System.Windows.Shapes;
 using System.Windows.Threading;
-using Tincture.Core;
-using Win = System.Windows;
 
 namespace Tincture.App;
 
@@ -21,7 +13,7 @@ public static class Program
     [STAThread]
     public static int Main(string[] args)
     {
-        var files = args.Where(File.Exists).Select(System.IO.Path.GetFullPath).ToArray();
+        var files = args.Where(File.Exists).Select(Path.GetFullPath).ToArray();
         Mutex? instance = null;
         // A capture run stands alone: it must not forward its arguments into, or hang behind, a
         // running window.

@@ -38,7 +38,7 @@ public sealed class TintWheelView : FrameworkElement
             px[i + 2] = (byte)(mixed.X * 255 * edge);
             px[i + 3] = (byte)(255 * edge);
         }
-        var bmp = BitmapSource.Create(n, n, 96, 96, System.Windows.Media.PixelFormats.Pbgra32, null, px, n * 4);
+        var bmp = BitmapSource.Create(n, n, 96, 96, PixelFormats.Pbgra32, null, px, n * 4);
         bmp.Freeze();
         return _wheel = bmp;
     }
@@ -57,10 +57,10 @@ public sealed class TintWheelView : FrameworkElement
         dc.DrawLine(g, new Point(c.X - 5, c.Y), new Point(c.X + 5, c.Y));
         dc.DrawLine(g, new Point(c.X, c.Y - 5), new Point(c.X, c.Y + 5));
 
-        double px_per = s / 2 / Reach;
+        double pixelsPerUnit = s / 2 / Reach;
         foreach (var d in _dots)
         {
-            var p = c + new System.Windows.Vector(d.Ab.X * px_per, -d.Ab.Y * px_per);
+            var p = c + new System.Windows.Vector(d.Ab.X * pixelsPerUnit, -d.Ab.Y * pixelsPerUnit);
             var max = s / 2 - 7;
             var vec = p - c;
             if (vec.Length > max) p = c + vec * (max / vec.Length);
