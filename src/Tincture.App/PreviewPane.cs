@@ -207,7 +207,7 @@ public sealed class PreviewPane : Grid
         bool working = m.Busy > 0 || m.AnyLoading;
         string? text = m.StatusText;
         status.Visibility = working || text != null ? Visibility.Visible : Visibility.Collapsed;
-        var statusSymbol = working ? (FrameworkElement)spinner : sparkles;
+        var statusSymbol = working ? spinner : sparkles;
         if (!ReferenceEquals(statusIcon.Content, statusSymbol)) statusIcon.Content = statusSymbol;
         statusText.Text = working ? "Analysing…" : (text ?? "");
 

@@ -51,7 +51,7 @@ public static class Program
     /// slow open cannot stall the window or the next request.</summary>
     internal static void Listen(Dispatcher dispatcher, Action<string[]> open)
     {
-        new System.Threading.Thread(() =>
+        new Thread(() =>
         {
             while (true)
             {
@@ -65,7 +65,7 @@ public static class Program
                         .Where(File.Exists).ToArray();
                     dispatcher.BeginInvoke(() => open(files));
                 }
-                catch (IOException) { System.Threading.Thread.Sleep(200); }
+                catch (IOException) { Thread.Sleep(200); }
             }
         }) { IsBackground = true, Name = "Tincture open requests" }.Start();
     }

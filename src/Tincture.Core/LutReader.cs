@@ -6,10 +6,10 @@ namespace Tincture.Core;
 /// <summary>Readers for .cube and .3dl LUT text files, plus HaldCLUT images.</summary>
 public static class LutReader
 {
-    public static Lut3D Read(string path) => System.IO.Path.GetExtension(path).ToLowerInvariant() switch
+    public static Lut3D Read(string path) => Path.GetExtension(path).ToLowerInvariant() switch
     {
-        ".cube" => Cube(System.IO.File.ReadAllText(path, System.Text.Encoding.UTF8)).Lut,
-        ".3dl" => ThreeDL(System.IO.File.ReadAllText(path, System.Text.Encoding.UTF8)),
+        ".cube" => Cube(File.ReadAllText(path, System.Text.Encoding.UTF8)).Lut,
+        ".3dl" => ThreeDL(File.ReadAllText(path, System.Text.Encoding.UTF8)),
         _ => HaldClut.LutFrom(ImageLoader.LoadExact(path)),
     };
 

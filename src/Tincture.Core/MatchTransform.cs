@@ -38,10 +38,10 @@ public sealed class MatchTransform : IColorTransform
 			// before applying them — a hard per-pixel switch at band edges would step
 			// the transfer on gradients.
 			Vector3 matrix = a.Matrix + (b.Matrix - a.Matrix) * t;
-			Vector2 ma = a.SourceMean + (b.SourceMean - a.SourceMean) * t;
-			Vector2 mb = a.ReferenceMean + (b.ReferenceMean - a.ReferenceMean) * t;
-			Vector2 d = ab - ma;
-			Vector2 moved = mb + new Vector2(matrix.X * d.X + matrix.Y * d.Y, matrix.Y * d.X + matrix.Z * d.Y);
+			Vector2 sourceMean = a.SourceMean + (b.SourceMean - a.SourceMean) * t;
+			Vector2 referenceMean = a.ReferenceMean + (b.ReferenceMean - a.ReferenceMean) * t;
+			Vector2 d = ab - sourceMean;
+			Vector2 moved = referenceMean + new Vector2(matrix.X * d.X + matrix.Y * d.Y, matrix.Y * d.X + matrix.Z * d.Y);
 			ab += (moved - ab) * Settings.Colour;
 		}
 

@@ -46,7 +46,7 @@ public sealed class PixelBuffer
         var output = new Vector3[w * h];
         float sx = (float)Width / w, sy = (float)Height / h;
         var src = Pixels;
-        System.Threading.Tasks.Parallel.For(0, h, y =>
+        Parallel.For(0, h, y =>
         {
             float fy = MathF.Max(0, (y + 0.5f) * sy - 0.5f);
             int y0 = Math.Min((int)fy, Height - 1), y1 = Math.Min(y0 + 1, Height - 1);
@@ -78,7 +78,7 @@ public sealed class PixelBuffer
     {
         var output = new Vector3[Pixels.Length];
         var src = Pixels;
-        System.Threading.Tasks.Parallel.For(0, Height, y =>
+        Parallel.For(0, Height, y =>
         {
             int row = y * Width;
             for (int x = 0; x < Width; x++)

@@ -1,6 +1,3 @@
-using System.Buffers.Binary;
-using System.Numerics;
-
 namespace Tincture.Core;
 
 public sealed class PngException : Exception

@@ -1,5 +1,3 @@
-using System.Numerics;
-
 namespace Tincture.Core;
 
 /// <summary>A weighted histogram over a fixed range, 0 to 1 by default.</summary>
