@@ -106,7 +106,7 @@ public sealed class MainWindow : Window
 
         var sidebar = new Sidebar(model);
         grid.Children.Add(sidebar);
-        var splitter1 = Splitter(); Grid.SetColumn(splitter1, 1); grid.Children.Add(splitter1);
+        var sidebarSplitter = Splitter(); Grid.SetColumn(sidebarSplitter, 1); grid.Children.Add(sidebarSplitter);
         var center = new PreviewPane(model); Grid.SetColumn(center, 2); grid.Children.Add(center);
         _inspectorSplitter = Splitter(); Grid.SetColumn(_inspectorSplitter, 3); grid.Children.Add(_inspectorSplitter);
         _inspector = new Inspector(model); Grid.SetColumn(_inspector, 4); grid.Children.Add(_inspector);

@@ -170,10 +170,10 @@ public static class ColorMatcher
 			if (weightSum[b] > 20f)
 			{
 				Vector2 mean = sum[b] / weightSum[b];
-				Vector3 out2 = sumOut[b] / weightSum[b];
+				Vector3 meanOuter = sumOut[b] / weightSum[b];
 				// Same small diagonal floor as the global covariance.
-				stats[b] = new Stat(mean, new Vector3(out2.X - mean.X * mean.X + 1e-5f,
-					out2.Y - mean.X * mean.Y, out2.Z - mean.Y * mean.Y + 1e-5f));
+				stats[b] = new Stat(mean, new Vector3(meanOuter.X - mean.X * mean.X + 1e-5f,
+					meanOuter.Y - mean.X * mean.Y, meanOuter.Z - mean.Y * mean.Y + 1e-5f));
 			}
 		// Sparse bands inherit the nearest populated band's statistics, the lower one
 		// first at equal distance.
